@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using Gma.System.MouseKeyHook;
 using soldaNix.Classes;
 using soldaNix.Models;
 
