@@ -9,6 +9,7 @@ using soldaNix.Classes;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
+using ContextMenu = System.Windows.Controls.ContextMenu;
 using GridView = System.Windows.Controls.GridView;
 using GridViewColumn = System.Windows.Controls.GridViewColumn;
 using GridViewColumnHeader = System.Windows.Controls.GridViewColumnHeader;
