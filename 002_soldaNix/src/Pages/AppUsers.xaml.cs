@@ -357,7 +357,7 @@ namespace soldaNix.Pages
             var listViewName = listToSort.Name;
             var sortDir = ListSortDirection.Ascending;
             // Header captions are mapped to the property names used by SortDescription.
-            if (sortBy == "Username") sortBy = "UserName";
+            if (sortBy == "Username") sortBy = "AppUserName";
             if (sortBy == "Notes") sortBy = "Notes";
 
             // Clicking the column that is already the primary sort flips its direction: Ascending
