@@ -100,7 +100,7 @@ namespace soldaNix.Dialog
 
             }
 
-            if(Collections.OCLibraryAreas.Count == 0)
+            if(libraryAreas.Count == 0)
             {
                 new MessageDialog(Localisation.GetResourceString("Warning"), Localisation.GetResourceString("TourNoLocationsExist"), MessageBoxButton.OK, false).ShowDialog();
                 dialogInitResult = false;
