@@ -169,7 +169,7 @@ namespace soldaNix.Pages
                         beldalixDB.EnableAppUser(selectedAppUser.AppUserID);
                         Models.Collections.EnableAppUser(selectedAppUser.AppUserID);
 
-                        beldalixDB.AddAuditLogRecord_Archive(110, 0, selectedAppUser.AppUserName);
+                        beldalixDB.AddAuditLogRecord_Edit(110, 0, Localisation.GetResourceString("User"), Localisation.GetResourceString("Disabled"), "Disabled", "Enabled");
                     }
                     catch (Exception ex)
                     {
