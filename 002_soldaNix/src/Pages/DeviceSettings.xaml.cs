@@ -128,7 +128,9 @@ namespace soldaNix.Pages
             {
                 // A user below Supervisor has the box put back to its previous state, so the
                 // control keeps showing the stored value.
+                _isInitializing = true;
                 chkUpdatePetriPopup.IsChecked = false;
+                _isInitializing = false;
                 return;
             }
 
@@ -158,7 +160,9 @@ namespace soldaNix.Pages
 
             if (!UserSession.HasRequiredLevel(Classes.Globals.UserLevels.Supervisor))
             {
+                _isInitializing = true;
                 chkUpdatePetriPopup.IsChecked = true;
+                _isInitializing = false;
                 return;
             }
 
@@ -249,7 +253,9 @@ namespace soldaNix.Pages
 
             if (!UserSession.HasRequiredLevel(Classes.Globals.UserLevels.Supervisor))
             {
+                _isInitializing = true;
                 chkUpdateTourPopup.IsChecked = false;
+                _isInitializing = false;
                 return;
             }
 
@@ -333,7 +339,9 @@ namespace soldaNix.Pages
 
             if (!UserSession.HasRequiredLevel(Classes.Globals.UserLevels.Supervisor))
             {
+                _isInitializing = true;
                 chkUpdateTourPopup.IsChecked = true;
+                _isInitializing = false;
                 return;
             }
 
