@@ -374,7 +374,7 @@ public partial class RecipeDialog : Window
         }
         else
         {
-            new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInput1-99"));
+            new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInput1-99")).ShowDialog();
         }
     }
 
