@@ -863,7 +863,7 @@ namespace soldaNix.Dialog
                 {
                     // Get the new index of the flowchart item that was dropped on
                     int newIndex = tourCanvas.Children.IndexOf(hitItem);
-                    newIndex = newIndex - 1;  // container contains label
+                    newIndex = newIndex / 2; // container contains label and border UIElement
 
                     // Ensure new index is within bounds
                     if (newIndex < 0)
