@@ -35,9 +35,17 @@ namespace soldaNix.Dialog
             UserSession.CurrentUser = user;
 
             // Only the first account can still have the default password: AppUserDialog refuses
-            // it, and asks for a new one here.
+            // it, and asks for a new one here. Without a new password the sign-in is not completed.
             if (user.AppUserName == "admin" && txtPassword.Password == "admin")
-                new AppUserDialog(user.AppUserID) { changePasswordMode = true }.ShowDialog();
+            {
+                AppUserDialog changePassword = new AppUserDialog(user.AppUserID) { changePasswordMode = true };
+                changePassword.ShowDialog();
+                if (!changePassword.PasswordChanged)
+                {
+                    UserSession.CurrentUser = null;
+                    return;
+                }
+            }
 
             DialogResult = true;
         }
