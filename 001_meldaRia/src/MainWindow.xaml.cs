@@ -9,8 +9,8 @@ using soldaNix.Pages;
 namespace meldaRia
 {
     /// <summary>
-    /// Opens the database, fills the collections and signs a user in, then offers the pages and
-    /// the device and export actions.
+    /// Opens the database, fills the collections, signs a user in and reads the connected device's
+    /// recipes, then offers the pages and the device and export actions.
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -25,6 +25,8 @@ namespace meldaRia
                 Application.Current.Shutdown();
                 return;
             }
+            if (Device.GetInstance().isConnected)
+                Collections.SetDeviceRecipes(new DeviceFunctions().ReadRecipes());
             mainFrame.Navigate(new Recipes());
         }
 
