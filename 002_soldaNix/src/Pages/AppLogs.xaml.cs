@@ -115,9 +115,10 @@ namespace soldaNix.Pages
             string cleanedString = "";
             foreach (var log in allEntries)
             {
-                // Commas in the detail become periods so the text stays in one CSV column.
+                // Commas in the detail become periods. Typed text is written as a CSV field, so it
+                // stays in one column.
                 cleanedString = log.SystemLogDetail.Replace(",", ".");
-                csvData.AppendLine($"{log.SystemLogID},{log.SystemLogTimeStamp.ToString(outputFormatterStr)},{log.SystemLogUser},{log.SystemLogUserID},{log.SystemLogMachine},{cleanedString},{GetOperationTypeStr(log.SystemLogActionType)},{GetEntityTypeStr(log.SystemLogEntityType)},{GetRecordTypeStr(log.SystemLogRecordType)}");
+                csvData.AppendLine($"{log.SystemLogID},{log.SystemLogTimeStamp.ToString(outputFormatterStr)},{CsvField(log.SystemLogUser)},{log.SystemLogUserID},{log.SystemLogMachine},{CsvField(cleanedString)},{GetOperationTypeStr(log.SystemLogActionType)},{GetEntityTypeStr(log.SystemLogEntityType)},{GetRecordTypeStr(log.SystemLogRecordType)}");
             }
 
             SaveFileDialog saveFileDialog = new SaveFileDialog
@@ -462,7 +463,7 @@ namespace soldaNix.Pages
                 {
                     attemptSuccess = Localisation.GetResourceString("Failure");
                 }
-                csvData.AppendLine($"{attempt.AttemptID},{attempt.AttemptTime.ToString(outputFormatterStr)},{attempt.AppUserNameAttempt},{attemptSuccess}");
+                csvData.AppendLine($"{attempt.AttemptID},{attempt.AttemptTime.ToString(outputFormatterStr)},{CsvField(attempt.AppUserNameAttempt)},{attemptSuccess}");
             }
 
             // Save the file
@@ -486,6 +487,16 @@ namespace soldaNix.Pages
                 }
             }
 
+        }
+        /// <summary>
+        /// Typed text as one CSV field: quoted, with its quotes doubled, and with a leading
+        /// apostrophe where it starts as a formula would, so a spreadsheet shows it as text.
+        /// </summary>
+        private static string CsvField(string text)
+        {
+            if (text.Length > 0 && "=+-@\t\r".Contains(text[0]))
+                text = "'" + text;
+            return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
         private IEnumerable<SystemLogUserLoginAttemptsTbl> LoginAttemptsTabListFetchData(int pageNumber, int itemsPerPage, string sortColumn, ListSortDirection sortDirection)
         {
