@@ -399,7 +399,7 @@ namespace soldaNix.Pages
             LoginAttemptsCboResultFilter.SelectedIndex = 0;
             loginAttemptsTabListCurrentPage = 1;
             LoginAttemptsTabListLoadData(loginAttemptsTabListCurrentPage);
-            AuditTabLisLoadData(auditTabListCurrentPage);
+            AuditTabLisLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
         }
         private void LoginAttemptsListNavigate(object sender, RoutedEventArgs e)
         {
