@@ -187,13 +187,12 @@ public partial class RecipeDialog : Window
             {
                 instance.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("TargetVolume"), originalTargetVolume + "L", result + "L");
             }
-            // Tours that use this recipe take the new name in the database and in the in-memory
-            // collection.
+            // Tours that use this recipe take the new name: unlocalised in the database, localised
+            // in the in-memory collection.
             foreach (LibraryToursTbl item in instance.GetLibraryToursByRecipeID(recipeID))
             {
                 instance.UpdateLibraryTourRecipe(item.LibraryTourID, sRecipeName, recipeID);
-                sRecipeName = instance.localiseRecipeName(sRecipeName);
-                Collections.UpdateLibraryTourRecipe(item.LibraryTourID, sRecipeName, recipeID);
+                Collections.UpdateLibraryTourRecipe(item.LibraryTourID, instance.localiseRecipeName(sRecipeName), recipeID);
             }
         }
         // Setting DialogResult closes a dialog shown with ShowDialog and tells the caller the save
