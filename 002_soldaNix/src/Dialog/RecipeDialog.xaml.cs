@@ -169,7 +169,7 @@ public partial class RecipeDialog : Window
                 return;
             }
             instance.UpdateLibraryRecipe(recipeID, sRecipeName, flowRateType, num, result2, result);
-            Collections.UpdateLibraryRecipe(recipeID, sRecipeName, flowRateType, num, result2, result);
+            Collections.UpdateLibraryRecipe(recipeID, instance.localiseRecipeName(sRecipeName), flowRateType, num, result2, result);
             // Audit entries use the name from before the edit, with one entry per changed field.
             if (originalFlowRate != flowRateType)
             {
