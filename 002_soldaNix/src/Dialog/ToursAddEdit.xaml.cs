@@ -249,7 +249,9 @@ namespace soldaNix.Dialog
 
                     tourId = insertRecord.LibraryTourID;
 
-                    int i = 0, newDetailsID = 0;
+                    int i = 0;
+                    // Each item's new row ID, by its position, for the cached details below.
+                    int[] newDetailsIDs = new int[canvasTourItems.Count];
                     // Sequence is the zero-based position in canvasTourItems. TourFetchDetailsData
                     // orders by it when reloading.
                     foreach (var item in canvasTourItems)
@@ -266,7 +268,7 @@ namespace soldaNix.Dialog
                                 LibraryTourDetailsLocationName = ""
                             };
                             beldalixDBConn.Insert(tourDetail);
-                            newDetailsID = tourDetail.LibraryTourDetailsID;
+                            newDetailsIDs[i] = tourDetail.LibraryTourDetailsID;
                         }
                         else if (item is LibraryLocations location)
                         {
@@ -280,7 +282,7 @@ namespace soldaNix.Dialog
                                 LibraryTourDetailsSequence = i
                             };
                             beldalixDBConn.Insert(tourDetail);
-                            newDetailsID = tourDetail.LibraryTourDetailsID;
+                            newDetailsIDs[i] = tourDetail.LibraryTourDetailsID;
                         }
                         i++;
                     }
@@ -291,7 +293,7 @@ namespace soldaNix.Dialog
                         {
                             Collections.OCLibraryTourDetails.Add(new LibraryTourDetails
                             {
-                                LibraryTourDetailsID = newDetailsID,
+                                LibraryTourDetailsID = newDetailsIDs[i],
                                 LibraryTourDetailsTourID = tourId,
                                 LibraryTourDetailsAreaID = area.LibraryAreaID,
                                 LibraryTourDetailsLocationID = 0,
@@ -302,7 +304,7 @@ namespace soldaNix.Dialog
                         {
                             Collections.OCLibraryTourDetails.Add(new LibraryTourDetails
                             {
-                                LibraryTourDetailsID = newDetailsID,
+                                LibraryTourDetailsID = newDetailsIDs[i],
                                 LibraryTourDetailsTourID = tourId,
                                 LibraryTourDetailsAreaID = location.LibraryLocationAreaID,
                                 LibraryTourDetailsLocationID = location.LibraryLocationID,
