@@ -242,6 +242,7 @@ namespace soldaNix.Dialog
                     {
                         LibraryTourName = sTourName,
                         LibraryTourRecipeID = selectedRecipeId,
+                        LibraryTourRecipeName = selectedRecipeName,
                         LibraryTourID = insertRecord.LibraryTourID,
                         LibraryTourAreaID = insertRecord.LibraryTourAreaID,
                         LibraryTourType = insertRecord.LibraryTourType
