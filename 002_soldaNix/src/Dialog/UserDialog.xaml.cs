@@ -1,5 +1,6 @@
 using SQLite;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -60,8 +61,13 @@ namespace soldaNix.Dialog
             }
             int userPIN;
             // The PIN is stored as a number, so leading zeros are lost: "0123" is saved as 123 and
-            // compared and listed as "123".
-            int.TryParse(txtLibraryUserPIN.Password, out userPIN);
+            // compared and listed as "123". Text that is not all digits, pasted in, is refused.
+            if (!int.TryParse(txtLibraryUserPIN.Password, NumberStyles.None, null, out userPIN))
+            {
+                MessageDialog dialog = new MessageDialog(Localisation.GetResourceString("Warning"), Localisation.GetResourceString("PINMustBeFourDigits"));
+                dialog.ShowDialog();
+                return;
+            }
             string searchUserName = txtLibraryUserName.Text.Trim();
 
             LibraryUsersTbl user = new LibraryUsersTbl
