@@ -97,6 +97,8 @@ namespace soldaNix.Pages
 				}
 				catch (Exception ex)
 				{
+					// A failure after the disconnect above leaves the database closed.
+					beldalixDB.DBConnect();
 					MessageBox.Show(ex.Message, Localisation.GetResourceString("Error"), MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 			}
