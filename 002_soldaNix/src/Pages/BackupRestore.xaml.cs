@@ -239,6 +239,9 @@ namespace soldaNix.Pages
 
 			foreach (var kvp in settingsDict)
 			{
+				// A setting this version does not have is skipped.
+				if (Settings.Default.Properties[kvp.Key] == null)
+					continue;
 				var propertyType = Settings.Default.Properties[kvp.Key].PropertyType;
 				// The current window state is kept rather than taken from the backup.
 				if (kvp.Key != "AppWindowState")
