@@ -243,8 +243,9 @@ namespace soldaNix.Pages
 				if (Settings.Default.Properties[kvp.Key] == null)
 					continue;
 				var propertyType = Settings.Default.Properties[kvp.Key].PropertyType;
-				// The current window state is kept rather than taken from the backup.
-				if (kvp.Key != "AppWindowState")
+				// The current window state and the database file in use are kept rather than taken
+				// from the backup, so the restored database replaces the file in use.
+				if (kvp.Key != "AppWindowState" && kvp.Key != "AppActiveDatabasePath")
 				{
 					object value = Convert.ChangeType(kvp.Value, propertyType);
 					if (value != null)
