@@ -152,9 +152,8 @@ namespace soldaNix.Pages
 							// Entries are matched by file name only. An archive made from a
 							// database with a different file name yields no entry here.
 							var dbFileEntry = archive.Entries.FirstOrDefault(i => i.Name == activeDBFile);
-							// If the entry is missing, no fresh temp file is written. The copy
-							// further down then fails unless a file of that name is already in
-							// temp.
+							// A missing entry fails the restore before anything is replaced, so
+							// a temp file left by an earlier restore is never copied in.
 							if (dbFileEntry != null)
 							{
 								using (var dbStream = dbFileEntry.Open())
@@ -164,6 +163,10 @@ namespace soldaNix.Pages
 										dbStream.CopyTo(fileStream);
 									}
 								}
+							}
+							else
+							{
+								throw new FileNotFoundException("Database file not found in the backup.");
 							}
 
 							var settingsFileEntry = archive.Entries.FirstOrDefault(dr => dr.Name == "userSettings.json");
