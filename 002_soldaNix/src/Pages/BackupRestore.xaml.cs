@@ -29,7 +29,7 @@ namespace soldaNix.Pages
 
 		public static uint CalculateCrc(byte[] data)
 		{
-			return (uint)data.GetHashCode();
+			return System.IO.Hashing.Crc32.HashToUInt32(data);
 		}
 
 		private void btnBackup_Click(object sender, RoutedEventArgs e)
