@@ -99,8 +99,16 @@ namespace soldaNix.Dialog
         /// </summary>
         private void OnDeviceCompleted()
         {
-            dispatcher.BeginInvoke(new Action(() =>
+            dispatcher.BeginInvoke(new Action(async () =>
             {
+                // The worker calls back from inside the task, whose failure shows once it has
+                // ended. A failure counts as an abort, so callers keep their pending changes.
+                try { await deviceTask; }
+                catch (Exception ex)
+                {
+                    deviceAborted = true;
+                    new MessageDialog(Localisation.GetResourceString("Error"), ex.Message).ShowDialog();
+                }
                 // Changes are reset only when the DataContext is a DeviceChanges.
                 if(this.DataContext is DeviceChanges deviceChanges)
                 {deviceChanges.ResetDeviceChanges(uploadOption);}
