@@ -38,12 +38,13 @@ namespace soldaNix.Data
             deviceCompleted = callback;
         }
 
-        private bool DeviceConnected()
+        /// <summary>
+        /// Fails the transfer when no device is connected; SynchroniseDialog shows why.
+        /// </summary>
+        private static void CheckDeviceConnected()
         {
-            if (Device.GetInstance().isConnected)
-                return true;
-            dispatcher.Invoke(() => new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("ErrorDeviceNotConnected")).ShowDialog());
-            return false;
+            if (!Device.GetInstance().isConnected)
+                throw new InvalidOperationException(Localisation.GetResourceString("ErrorDeviceNotConnected"));
         }
 
         /// <summary>
@@ -54,8 +55,7 @@ namespace soldaNix.Data
         {
             try
             {
-                if (!DeviceConnected())
-                    return;
+                CheckDeviceConnected();
                 var deviceFunctions = new DeviceFunctions();
                 ProgressMode?.Invoke(0);
                 ProgressChanged?.Invoke(0, Localisation.GetResourceString("Uploading"));
@@ -85,8 +85,7 @@ namespace soldaNix.Data
         {
             try
             {
-                if (!DeviceConnected())
-                    return false;
+                CheckDeviceConnected();
                 var deviceFunctions = new DeviceFunctions();
                 ProgressMode?.Invoke(1);
                 ProgressChanged?.Invoke(0, Localisation.GetResourceString("ReadingDeviceRecipes"));

@@ -104,8 +104,9 @@ namespace soldaNix.Pages
                 syncDlg.ShowDialog();
                 bool deviceSyncAborted = syncDlg.deviceAborted;
                 // The pending changes of this upload type are cleared after the sync dialog
-                // closes.
-                deviceChanges.ResetDeviceChanges(uploadType);
+                // closes, unless the upload was aborted or failed: they are then sent next time.
+                if (!deviceSyncAborted)
+                    deviceChanges.ResetDeviceChanges(uploadType);
             }
         }
 
