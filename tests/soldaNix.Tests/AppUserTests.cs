@@ -59,6 +59,9 @@ namespace soldaNix.Tests
             Collections.GetAppUsersFromDB(false);
 
             Assert.True(db.UpdateAppUser(id, "carol2", UserLevels.Supervisor, "night shift", 0, 0));
+            // Another user's name, in any case, is refused and changes nothing; a user's own is not.
+            Assert.False(db.UpdateAppUser(id, "Admin", UserLevels.Admin, "", 0, 0));
+            Assert.True(db.UpdateAppUser(UserSession.CurrentUser.AppUserID, "admin", UserLevels.Admin, "", 0, 0));
             Collections.UpdateAppUser(id, "carol2", UserLevels.Supervisor, "night shift", 0, 0);
             db.UpdateAppUserPassword(id, "Newer#22");
             Collections.UpdateAppUserPassword(id, "Newer#22");

@@ -157,8 +157,13 @@ namespace soldaNix.Classes
             return user.AppUserID;
         }
 
+        /// <summary>
+        /// False, with nothing changed, when another user has the name, whatever its case.
+        /// </summary>
         public bool UpdateAppUser(int userID, string userName, Globals.UserLevels level, string notes, int disabled, int archived)
         {
+            if (connection.ExecuteScalar<int>("SELECT count(*) FROM AppUsers WHERE lower(AppUserName) = lower(?) AND AppUserID <> ?", userName, userID) > 0)
+                return false;
             return connection.Execute("UPDATE AppUsers SET AppUserName = ?, AppUserLevel = ?, AppUserNotes = ?, AppUserDisabled = ?, AppUserArchived = ? WHERE AppUserID = ?",
                 userName, (int)level, notes, disabled, archived, userID) == 1;
         }

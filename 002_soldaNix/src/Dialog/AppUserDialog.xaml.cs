@@ -116,6 +116,13 @@ namespace soldaNix.Dialog
                             beldalixDB.AddAuditLogRecord_Edit(Globals.AuditLogItems.AppUsers, 0, originalUsername, Localisation.GetResourceString("Archived"), GlobalConverters.GetYesNoStr(originalUserArchived), GlobalConverters.GetYesNoStr(chkarchived));
                     }
                 }
+                // A refused update, such as another user's name, changes nothing and keeps the
+                // dialog open.
+                else
+                {
+                    new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("UsernameAlreadyExists")).ShowDialog();
+                    return;
+                }
                 // On edit, a blank password box keeps the current password. validateInput only
                 // demands a password for new users, for change-password mode, or once something is
                 // typed.
