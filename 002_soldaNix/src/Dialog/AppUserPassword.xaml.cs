@@ -21,7 +21,7 @@ namespace soldaNix.Dialog
 
         /// <summary>
         /// The password is checked against whoever is signed in. An id of 0 is rejected straight
-        /// away.
+        /// away: the dialog closes as soon as it is shown, so ShowDialog returns false.
         /// </summary>
         public AppUserPassword()
         {
@@ -32,7 +32,7 @@ namespace soldaNix.Dialog
             if(userID == 0)
             {
                 MessageBox.Show("Invalid User ID", "User Password", MessageBoxButton.OK, MessageBoxImage.Error);
-                this.Close();
+                Loaded += (s, e) => this.Close();
             }
         }
 
