@@ -55,7 +55,8 @@ namespace soldaNix.Dialog
             }
             else
             {
-                this.Close();
+                // Closed once shown, since ShowDialog on a window closed here would throw.
+                Loaded += (s, e) => this.Close();
             }
         }
 
