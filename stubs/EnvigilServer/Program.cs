@@ -42,7 +42,7 @@ namespace EnvigilServer
             db.Execute("CREATE TABLE IF NOT EXISTS Plates (PlateID INTEGER PRIMARY KEY AUTOINCREMENT, Operator TEXT, ControllerName TEXT, " +
                        "ControllerID INTEGER, LocationName TEXT, LocationID INTEGER, SystemName TEXT, SampleStart TEXT, SampleEnd TEXT, " +
                        "ActiveAirHeadStatus INTEGER, AssemblySerialNumber TEXT, PlateBarcode TEXT, RecipeName TEXT, SampledVolume REAL, " +
-                       "Type INTEGER, PlateStatus INTEGER, Lot TEXT, ExpiryDate TEXT, ProductionBatch TEXT)");
+                       "Type INTEGER, PlateStatus INTEGER, PlateNumber TEXT, Lot TEXT, ExpiryDate TEXT, ProductionBatch TEXT)");
             return db;
         }
 

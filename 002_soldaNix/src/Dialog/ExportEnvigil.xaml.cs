@@ -342,7 +342,7 @@ namespace soldaNix.Dialog
                 sampleRecord.SampleRecordPlateLot = sampleRecord.SampleRecordPlateLot.Replace("'", "''");
                 sampleRecord.SampleRecordPlateNo = sampleRecord.SampleRecordPlateNo.Replace("'", "''");
 
-                string dataString = $"[DB]SELF[\\DB][SQL]INSERT OR REPLACE INTO Plates (Operator, ControllerName, ControllerID, LocationName, LocationID, SystemName, SampleStart, SampleEnd, ActiveAirHeadStatus, AssemblySerialNumber, PlateBarcode, RecipeName, SampledVolume, Type,PlateStatus,PlateBarcode,Lot,ExpiryDate,ProductionBatch) " +
+                string dataString = $"[DB]SELF[\\DB][SQL]INSERT OR REPLACE INTO Plates (Operator, ControllerName, ControllerID, LocationName, LocationID, SystemName, SampleStart, SampleEnd, ActiveAirHeadStatus, AssemblySerialNumber, PlateBarcode, RecipeName, SampledVolume, Type,PlateStatus,PlateNumber,Lot,ExpiryDate,ProductionBatch) " +
                                     $"VALUES('{sampleRecord.SampleRecordUser}', '{sampleRecord.SampleRecordArea}', 0, '{sampleRecord.SampleRecordLocation}', 0, '[SYSTEMNAME]', " +
                                     $"'{sampleRecord.SampleRecordStartDateTime:yyyy-MM-dd HH:mm:ss}', '{sampleRecord.SampleRecordEndDateTime:yyyy-MM-dd HH:mm:ss}', " +
                                     $"{sampleRecord.SampleRecordStatus}, '860000', '{sampleRecord.SampleRecordPlateID}', '{sampleRecord.SampleRecordRecipe}', " +
