@@ -244,12 +244,15 @@ namespace soldaNix.Dialog
 
                 string testString = "[DB]SELF[\\DB][SQL]SELECT * from Plates[\\SQL]";
 
+                // Asynchronous, and given up after 10 seconds, so a server that accepts but does
+                // not answer neither freezes the window nor keeps the test running.
+                using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(10));
                 byte[] dataToSend = Encoding.ASCII.GetBytes(testString);
-                stream.Write(dataToSend, 0, dataToSend.Length);
+                await stream.WriteAsync(dataToSend, 0, dataToSend.Length, timeout.Token);
 
                 //Read a received data from a network stream
                 byte[] recvBytes = new byte[512];
-                int readed = stream.Read(recvBytes, 0, recvBytes.Length);
+                int readed = await stream.ReadAsync(recvBytes, 0, recvBytes.Length, timeout.Token);
 
                 //Convert byte array to string
                 string recvData = Encoding.ASCII.GetString(recvBytes, 0, readed);
