@@ -89,7 +89,8 @@ namespace soldaNix.Dialog
                 return;
             }
 
-            TcpClient client = new TcpClient();
+            // Released when the send ends, whichever way it ends.
+            using TcpClient client = new TcpClient();
 
 
             try
