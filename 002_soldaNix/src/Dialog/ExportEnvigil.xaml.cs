@@ -71,6 +71,9 @@ namespace soldaNix.Dialog
                 {
                     transferAborted = true;
                     updateUITransferStatus(false);
+                    // Send stays off until the loop sees the abort and ends, so a second transfer
+                    // cannot start beside it.
+                    btnSendToEnVigil.IsEnabled = false;
                 }
             }
             else
