@@ -142,7 +142,7 @@ namespace soldaNix.Classes
         /// </summary>
         public int AddAppUser(string userName, string password, Globals.UserLevels level, string notes, int disabled)
         {
-            if (connection.ExecuteScalar<int>("SELECT count(*) FROM AppUsers WHERE lower(AppUserName) = lower(?)", userName) > 0)
+            if (AppUserNameTaken(userName))
                 return 0;
 
             var user = new AppUsersTbl
@@ -162,10 +162,18 @@ namespace soldaNix.Classes
         /// </summary>
         public bool UpdateAppUser(int userID, string userName, Globals.UserLevels level, string notes, int disabled, int archived)
         {
-            if (connection.ExecuteScalar<int>("SELECT count(*) FROM AppUsers WHERE lower(AppUserName) = lower(?) AND AppUserID <> ?", userName, userID) > 0)
+            if (AppUserNameTaken(userName, userID))
                 return false;
             return connection.Execute("UPDATE AppUsers SET AppUserName = ?, AppUserLevel = ?, AppUserNotes = ?, AppUserDisabled = ?, AppUserArchived = ? WHERE AppUserID = ?",
                 userName, (int)level, notes, disabled, archived, userID) == 1;
+        }
+
+        /// <summary>
+        /// Whether a user other than exceptUserID has the name, whatever its case. IDs start at 1.
+        /// </summary>
+        private bool AppUserNameTaken(string userName, int exceptUserID = 0)
+        {
+            return connection.ExecuteScalar<int>("SELECT count(*) FROM AppUsers WHERE lower(AppUserName) = lower(?) AND AppUserID <> ?", userName, exceptUserID) > 0;
         }
 
         public void UpdateAppUserPassword(int userID, string password)
