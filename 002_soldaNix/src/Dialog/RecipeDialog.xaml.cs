@@ -169,7 +169,8 @@ public partial class RecipeDialog : Window
                 return;
             }
             instance.UpdateLibraryRecipe(recipeID, sRecipeName, flowRateType, num, result2, result);
-            Collections.UpdateLibraryRecipe(recipeID, instance.localiseRecipeName(sRecipeName), flowRateType, num, result2, result);
+            string localisedRecipeName = instance.localiseRecipeName(sRecipeName);
+            Collections.UpdateLibraryRecipe(recipeID, localisedRecipeName, flowRateType, num, result2, result);
             // Audit entries use the name from before the edit, with one entry per changed field.
             if (originalFlowRate != flowRateType)
             {
@@ -192,7 +193,7 @@ public partial class RecipeDialog : Window
             foreach (LibraryToursTbl item in instance.GetLibraryToursByRecipeID(recipeID))
             {
                 instance.UpdateLibraryTourRecipe(item.LibraryTourID, sRecipeName, recipeID);
-                Collections.UpdateLibraryTourRecipe(item.LibraryTourID, instance.localiseRecipeName(sRecipeName), recipeID);
+                Collections.UpdateLibraryTourRecipe(item.LibraryTourID, localisedRecipeName, recipeID);
             }
         }
         // Setting DialogResult closes a dialog shown with ShowDialog and tells the caller the save
