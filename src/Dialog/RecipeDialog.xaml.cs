@@ -44,7 +44,7 @@ public partial class RecipeDialog : Window
     public RecipeDialog(int recipeID = 0)
     {
         InitializeComponent();
-        base.DataContext = DeviceChanges.Instance;
+        DataContext = DeviceChanges.Instance;
         this.recipeID = recipeID;
         // One run is the default, so the helper starts with the continuous-sample text.
         txtHelperNoRuns.Text = Localisation.GetResourceString("ContinuousSample");
@@ -56,12 +56,12 @@ public partial class RecipeDialog : Window
     /// </summary>
     public void DisplayTimeFromSeconds(int totalSeconds)
     {
-        int num = totalSeconds / 3600;
-        int num2 = totalSeconds % 3600 / 60;
-        int num3 = totalSeconds % 60;
-        txtHours.Text = num.ToString();
-        txtMinutes.Text = num2.ToString();
-        txtSeconds.Text = num3.ToString();
+        int hours = totalSeconds / 3600;
+        int minutes = totalSeconds % 3600 / 60;
+        int seconds = totalSeconds % 60;
+        txtHours.Text = hours.ToString();
+        txtMinutes.Text = minutes.ToString();
+        txtSeconds.Text = seconds.ToString();
     }
 
     private void BtnClick_Cancel(object sender, RoutedEventArgs e)
@@ -71,13 +71,13 @@ public partial class RecipeDialog : Window
 
     private void BtnClick_Save(object sender, RoutedEventArgs e)
     {
-        Database instance = Database.GetInstance();
-        instance.DBConnect();
-        beldalixDBConn = instance.GetConnectionSingleton();
+        Database database = Database.GetInstance();
+        database.DBConnect();
+        beldalixDBConn = database.GetConnectionSingleton();
         int flowRateType = 0;
         // Empty or unparseable text leaves 0, which the checks below reject.
-        int.TryParse(txtTargetVolume.Text, out var result);
-        int.TryParse(txtNoRuns.Text, out var result2);
+        int.TryParse(txtTargetVolume.Text, out var targetVolume);
+        int.TryParse(txtNoRuns.Text, out var noRuns);
         if (cboFlowRate.SelectedIndex == 0)
         {
             flowRateType = 0;
@@ -86,25 +86,25 @@ public partial class RecipeDialog : Window
         {
             flowRateType = 1;
         }
-        if (result == 0)
+        if (targetVolume == 0)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("TargetVolumeValidation")).ShowDialog();
             return;
         }
-        if (result2 < 1 || result2 > 99)
+        if (noRuns < 1 || noRuns > 99)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("NoRunsValidation")).ShowDialog();
             return;
         }
         // The interval only matters for intermittent runs. With one run the boxes are forced to
         // zero.
-        if (result2 > 1 && !ValidateInterval())
+        if (noRuns > 1 && !ValidateInterval())
         {
             return;
         }
         // Volumes under 1000 L need confirmation. Only a false result stops the save; a null
         // result continues.
-        if (result < 1000)
+        if (targetVolume < 1000)
         {
             MessageDialog messageDialog = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("TargetVolumeWarning"), MessageBoxButton.YesNo);
             messageDialog.ShowDialog();
@@ -114,15 +114,12 @@ public partial class RecipeDialog : Window
                 return;
             }
         }
-        double result3 = 0.0;
-        double result4 = 0.0;
-        double result5 = 0.0;
-        double.TryParse(txtHours.Text, out result3);
-        double.TryParse(txtMinutes.Text, out result4);
-        double.TryParse(txtSeconds.Text, out result5);
+        double.TryParse(txtHours.Text, out double hours);
+        double.TryParse(txtMinutes.Text, out double minutes);
+        double.TryParse(txtSeconds.Text, out double seconds);
         // Interval in whole seconds, e.g. 1 h 2 min 5 s gives 3725. It is zero for a single run.
-        int num = Convert.ToInt32(result3 * 3600.0 + result4 * 60.0 + result5);
-        if (result2 > 1)
+        int interval = Convert.ToInt32(hours * 3600.0 + minutes * 60.0 + seconds);
+        if (noRuns > 1)
         {
             sRecipeRunMode = "Intermittent";
         }
@@ -143,14 +140,14 @@ public partial class RecipeDialog : Window
         if (operationMode == 0)
         {
             // A lookup result of 0 means no recipe has this name yet.
-            if (instance.GetLibraryRecipeID(sRecipeName) == 0)
+            if (database.GetLibraryRecipeID(sRecipeName) == 0)
             {
-                recipeID = instance.AddLibaryRecipe(sRecipeName, flowRateType, num, result2, result);
+                recipeID = database.AddLibaryRecipe(sRecipeName, flowRateType, interval, noRuns, targetVolume);
                 // The database keeps the unlocalised name. The collection and the audit log get
                 // the localised one.
-                sRecipeName = instance.localiseRecipeName(sRecipeName);
-                Collections.AddLibraryRecipe(recipeID, sRecipeName, flowRateType, num, result2, result);
-                instance.AddAuditLogRecord_Create(50, 10, sRecipeName);
+                sRecipeName = database.localiseRecipeName(sRecipeName);
+                Collections.AddLibraryRecipe(recipeID, sRecipeName, flowRateType, interval, noRuns, targetVolume);
+                database.AddAuditLogRecord_Create(50, 10, sRecipeName);
             }
             else
             {
@@ -160,7 +157,7 @@ public partial class RecipeDialog : Window
         }
         else if (operationMode == 1)
         {
-            int libraryRecipeID = instance.GetLibraryRecipeID(sRecipeName);
+            int libraryRecipeID = database.GetLibraryRecipeID(sRecipeName);
             // A name match on this same recipe is allowed, so saving without changing the name
             // still works.
             if (libraryRecipeID != recipeID && libraryRecipeID != 0)
@@ -168,37 +165,37 @@ public partial class RecipeDialog : Window
                 new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("RecipeExists")).ShowDialog();
                 return;
             }
-            instance.UpdateLibraryRecipe(recipeID, sRecipeName, flowRateType, num, result2, result);
-            string localisedRecipeName = instance.localiseRecipeName(sRecipeName);
-            Collections.UpdateLibraryRecipe(recipeID, localisedRecipeName, flowRateType, num, result2, result);
+            database.UpdateLibraryRecipe(recipeID, sRecipeName, flowRateType, interval, noRuns, targetVolume);
+            string localisedRecipeName = database.localiseRecipeName(sRecipeName);
+            Collections.UpdateLibraryRecipe(recipeID, localisedRecipeName, flowRateType, interval, noRuns, targetVolume);
             // Audit entries use the name from before the edit, with one entry per changed field.
             if (originalFlowRate != flowRateType)
             {
-                instance.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("FlowRate"), GlobalConverters.GetFlowRateStr(originalFlowRate), GlobalConverters.GetFlowRateStr(flowRateType));
+                database.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("FlowRate"), GlobalConverters.GetFlowRateStr(originalFlowRate), GlobalConverters.GetFlowRateStr(flowRateType));
             }
-            if (originalInterval != num)
+            if (originalInterval != interval)
             {
-                instance.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("Interval"), originalInterval + "Secs", num + "Secs");
+                database.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("Interval"), originalInterval + "Secs", interval + "Secs");
             }
-            if (originalNoRuns != result2)
+            if (originalNoRuns != noRuns)
             {
-                instance.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("NoOfRuns"), originalNoRuns.ToString(), result2.ToString());
+                database.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("NoOfRuns"), originalNoRuns.ToString(), noRuns.ToString());
             }
-            if (originalTargetVolume != result)
+            if (originalTargetVolume != targetVolume)
             {
-                instance.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("TargetVolume"), originalTargetVolume + "L", result + "L");
+                database.AddAuditLogRecord_Edit(50, 10, originalRecipeName, Localisation.GetResourceString("TargetVolume"), originalTargetVolume + "L", targetVolume + "L");
             }
             // Tours that use this recipe take the new name: unlocalised in the database, localised
             // in the in-memory collection.
-            foreach (LibraryToursTbl item in instance.GetLibraryToursByRecipeID(recipeID))
+            foreach (LibraryToursTbl item in database.GetLibraryToursByRecipeID(recipeID))
             {
-                instance.UpdateLibraryTourRecipe(item.LibraryTourID, sRecipeName, recipeID);
+                database.UpdateLibraryTourRecipe(item.LibraryTourID, sRecipeName, recipeID);
                 Collections.UpdateLibraryTourRecipe(item.LibraryTourID, localisedRecipeName, recipeID);
             }
         }
         // Setting DialogResult closes a dialog shown with ShowDialog and tells the caller the save
         // happened.
-        base.DialogResult = true;
+        DialogResult = true;
     }
 
     /// <summary>
@@ -217,11 +214,11 @@ public partial class RecipeDialog : Window
         {
             txtNoRuns.Text = "0";
         }
-        int.TryParse(txtTargetVolume.Text, out var result);
-        int.TryParse(txtNoRuns.Text, out var result2);
+        int.TryParse(txtTargetVolume.Text, out var targetVolume);
+        int.TryParse(txtNoRuns.Text, out var noRuns);
         // Index 0 is 50 L/min and any other index is 100 L/min, matching the combo box items.
-        double num = (double)result / (double)((selectedIndex != 0) ? 100 : 50) / (double)result2;
-        return Math.Round((num * 60.0 + 10.0) / 60.0, 2);
+        double runMinutes = (double)targetVolume / (selectedIndex != 0 ? 100 : 50) / noRuns;
+        return Math.Round((runMinutes * 60.0 + 10.0) / 60.0, 2);
     }
 
     private void dialogueKeyDown(object sender, KeyEventArgs e)
@@ -242,15 +239,15 @@ public partial class RecipeDialog : Window
         }
         // Rounded up to whole seconds, e.g. 10.17 min gives 610.2, then 611 s, shown as 0H, 10M,
         // 11 Seconds.
-        int num = (int)Math.Ceiling(minsSamplePeriod * 60.0);
-        int num2 = num / 3600;
-        int num3 = num % 3600 / 60;
-        int num4 = num % 60;
-        int.TryParse(txtNoRuns.Text, out var result);
+        int intervalSeconds = (int)Math.Ceiling(minsSamplePeriod * 60.0);
+        int hours = intervalSeconds / 3600;
+        int minutes = intervalSeconds % 3600 / 60;
+        int seconds = intervalSeconds % 60;
+        int.TryParse(txtNoRuns.Text, out var noRuns);
         // The hint only applies to intermittent sampling.
-        if (result > 1)
+        if (noRuns > 1)
         {
-            txtHelperNoRuns.Text = $"{Localisation.GetResourceString("MinIntervalTime")} {num2}H, {num3}M, {num4} {Localisation.GetResourceString("Seconds")}";
+            txtHelperNoRuns.Text = $"{Localisation.GetResourceString("MinIntervalTime")} {hours}H, {minutes}M, {seconds} {Localisation.GetResourceString("Seconds")}";
         }
         else
         {
@@ -309,7 +306,7 @@ public partial class RecipeDialog : Window
     {
         // ValueChanged can fire while the XAML is still loading, before the text boxes it touches
         // exist.
-        if (!base.IsLoaded)
+        if (!IsLoaded)
         {
             return;
         }
@@ -341,13 +338,12 @@ public partial class RecipeDialog : Window
 
     private void txtFlowRate_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!base.IsLoaded)
+        if (!IsLoaded)
         {
             return;
         }
-        if (cboFlowRate.SelectedItem is ListBoxItem listBoxItem)
+        if (cboFlowRate.SelectedItem is ListBoxItem)
         {
-            _ = listBoxItem.Content.ToString();
             // Skipped when the minimum is not positive, e.g. with no target volume, which leaves
             // the current hint in place.
             if (CalcMinInterval() > 0.0)
@@ -360,17 +356,17 @@ public partial class RecipeDialog : Window
     private void txtNoRuns_PreviewKeyUp(object sender, KeyEventArgs e)
     {
         // Clamps to 1–99 and lets the slider handler write the value back, e.g. 150 becomes 99.
-        if (int.TryParse(txtNoRuns.Text, out var result))
+        if (int.TryParse(txtNoRuns.Text, out var noRuns))
         {
-            if (result > 99)
+            if (noRuns > 99)
             {
-                result = 99;
+                noRuns = 99;
             }
-            if (result < 1)
+            if (noRuns < 1)
             {
-                result = 1;
+                noRuns = 1;
             }
-            sliderNoRuns.Value = result;
+            sliderNoRuns.Value = noRuns;
         }
         else
         {
@@ -380,7 +376,7 @@ public partial class RecipeDialog : Window
 
     private void txtTargetVolume_PreviewKeyUp(object sender, KeyEventArgs e)
     {
-        if (base.IsLoaded && CalcMinInterval() > 0.0)
+        if (IsLoaded && CalcMinInterval() > 0.0)
         {
             DisplayMinInterval(CalcMinInterval());
         }
@@ -404,29 +400,26 @@ public partial class RecipeDialog : Window
         {
             txtSeconds.Text = "0";
         }
-        double result = 0.0;
-        double result2 = 0.0;
-        double result3 = 0.0;
-        bool flag = double.TryParse(txtHours.Text, out result);
-        bool flag2 = double.TryParse(txtMinutes.Text, out result2);
-        bool flag3 = double.TryParse(txtSeconds.Text, out result3);
-        if (!flag || !flag2 || !flag3)
+        bool hoursValid = double.TryParse(txtHours.Text, out double hours);
+        bool minutesValid = double.TryParse(txtMinutes.Text, out double minutes);
+        bool secondsValid = double.TryParse(txtSeconds.Text, out double seconds);
+        if (!hoursValid || !minutesValid || !secondsValid)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInputHMS")).ShowDialog();
             return false;
         }
         // Hours must be 0–3; minutes and seconds must be 0–59.
-        if (result < 0.0 || result > 3.0)
+        if (hours < 0.0 || hours > 3.0)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInputH")).ShowDialog();
             return false;
         }
-        if (result2 < 0.0 || result2 > 59.0)
+        if (minutes < 0.0 || minutes > 59.0)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInputM")).ShowDialog();
             return false;
         }
-        if (result3 < 0.0 || result3 > 59.0)
+        if (seconds < 0.0 || seconds > 59.0)
         {
             new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("InvalidInputS")).ShowDialog();
             return false;
@@ -434,15 +427,15 @@ public partial class RecipeDialog : Window
         // Converts to minutes, e.g. 1 h 2 min 30 s gives 62.5. It is compared with the minimum
         // rounded to two decimals, so 10 min 10 s (10.167) fails against 10.17 while 10 min 11 s
         // passes.
-        double num = result * 60.0 + result2 + result3 / 60.0;
+        double intervalMinutes = hours * 60.0 + minutes + seconds / 60.0;
         double minsSamplePeriod = CalcMinInterval();
-        int num2 = (int)Math.Ceiling(minsSamplePeriod * 60.0);
-        int num3 = num2 / 3600;
-        int num4 = num2 % 3600 / 60;
-        int num5 = num2 % 60;
-        if (num < minsSamplePeriod)
+        int minIntervalSeconds = (int)Math.Ceiling(minsSamplePeriod * 60.0);
+        int minHours = minIntervalSeconds / 3600;
+        int minMinutes = minIntervalSeconds % 3600 / 60;
+        int minSeconds = minIntervalSeconds % 60;
+        if (intervalMinutes < minsSamplePeriod)
         {
-            new MessageDialog(Localisation.GetResourceString("Information"), $"{Localisation.GetResourceString("MinIntervalTime")} {num3}H, {num4}M {num5} {Localisation.GetResourceString("Seconds")}").ShowDialog();
+            new MessageDialog(Localisation.GetResourceString("Information"), $"{Localisation.GetResourceString("MinIntervalTime")} {minHours}H, {minMinutes}M {minSeconds} {Localisation.GetResourceString("Seconds")}").ShowDialog();
             return false;
         }
         return true;
