@@ -1,4 +1,3 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
@@ -46,21 +45,20 @@ public partial class SamplesTransitionDialog : Window
         {
             return;
         }
-        double num = listView.ActualWidth - SystemParameters.VerticalScrollBarWidth;
+        double availableWidth = listView.ActualWidth - SystemParameters.VerticalScrollBarWidth;
         if (gridView.Columns.Count == 0)
         {
             return;
         }
-        double num2 = 0.0;
+        double totalWidth = 0.0;
         foreach (GridViewColumn column in gridView.Columns)
         {
-            num2 += column.Width;
+            totalWidth += column.Width;
         }
-        foreach (GridViewColumn column2 in gridView.Columns)
+        foreach (GridViewColumn column in gridView.Columns)
         {
-            double num3 = column2.Width / num2 * 100.0;
-            double width = num / 100.0 * num3;
-            column2.Width = width;
+            double percentage = column.Width / totalWidth * 100.0;
+            column.Width = availableWidth / 100.0 * percentage;
         }
     }
 
@@ -71,22 +69,22 @@ public partial class SamplesTransitionDialog : Window
         {
             foreach (object selectedItem in SamplesTransitionTable.SelectedItems)
             {
-                if (selectedItem is SampleRecordsTransition sampleRecordsTransition && !sampleRecordsTransition.IsSelected)
+                if (selectedItem is SampleRecordsTransition sample && !sample.IsSelected)
                 {
-                    sampleRecordsTransition.IsSelected = true;
+                    sample.IsSelected = true;
                 }
             }
         }
         // Download stays enabled only while at least one row is ticked.
-        int num = 0;
-        foreach (object item in (IEnumerable)SamplesTransitionTable.Items)
+        int tickedCount = 0;
+        foreach (object item in SamplesTransitionTable.Items)
         {
-            if (item is SampleRecordsTransition sampleRecordsTransition2 && sampleRecordsTransition2.IsSelected)
+            if (item is SampleRecordsTransition sample && sample.IsSelected)
             {
-                num++;
+                tickedCount++;
             }
         }
-        if (num == 0)
+        if (tickedCount == 0)
         {
             BtnDownloadSamples.IsEnabled = false;
         }
@@ -103,21 +101,21 @@ public partial class SamplesTransitionDialog : Window
         {
             foreach (object selectedItem in SamplesTransitionTable.SelectedItems)
             {
-                if (selectedItem is SampleRecordsTransition sampleRecordsTransition && sampleRecordsTransition.IsSelected)
+                if (selectedItem is SampleRecordsTransition sample && sample.IsSelected)
                 {
-                    sampleRecordsTransition.IsSelected = false;
+                    sample.IsSelected = false;
                 }
             }
         }
-        int num = 0;
-        foreach (object item in (IEnumerable)SamplesTransitionTable.Items)
+        int tickedCount = 0;
+        foreach (object item in SamplesTransitionTable.Items)
         {
-            if (item is SampleRecordsTransition sampleRecordsTransition2 && sampleRecordsTransition2.IsSelected)
+            if (item is SampleRecordsTransition sample && sample.IsSelected)
             {
-                num++;
+                tickedCount++;
             }
         }
-        if (num == 0)
+        if (tickedCount == 0)
         {
             BtnDownloadSamples.IsEnabled = false;
         }
