@@ -62,7 +62,7 @@ namespace soldaNix.Dialog
             int lastInsertID = 0;
             // Combo index 0 stands for user level 2. Window_Loaded subtracts the same offset, so
             // the two places must change together.
-            int currUserLevel = (int)cboUserLevel.SelectedIndex;
+            int currUserLevel = cboUserLevel.SelectedIndex;
             currUserLevel += 2;
             int chkdisabled = 0;
             if (chkUserDisabled.IsChecked == true)

@@ -61,10 +61,8 @@ namespace soldaNix.Dialog
 
             this.DataContext = DeviceChanges.Instance;
 
-            ObservableCollection<LibraryAreas> libraryAreas = new ObservableCollection<LibraryAreas>();
-
             // Populate from database
-            libraryAreas = new ObservableCollection<LibraryAreas>(beldalixDB.GetLibraryAreaLocations(false));
+            ObservableCollection<LibraryAreas> libraryAreas = new ObservableCollection<LibraryAreas>(beldalixDB.GetLibraryAreaLocations(false));
             // Now filter to remove areas with no locations
             libraryAreas = new ObservableCollection<LibraryAreas>(libraryAreas.Where(area => area.Locations.Count > 0));
 
@@ -166,7 +164,6 @@ namespace soldaNix.Dialog
         /// </summary>
         private void BtnSave(object sender, RoutedEventArgs e)
         {
-            Database beldalixDB = Database.GetInstance();
             beldalixDB.DBConnect();
             beldalixDBConn = beldalixDB.GetConnectionSingleton();
 
@@ -226,8 +223,6 @@ namespace soldaNix.Dialog
                     }
                     else
                     {
-                        LibraryLocations droppedLocation = (LibraryLocations)canvasTourItems[0];
-
                         insertRecord.LibraryTourAreaID = 0;
                         insertRecord.LibraryTourAreaName = "";
                         insertRecord.LibraryTourType = 1;
@@ -343,8 +338,6 @@ namespace soldaNix.Dialog
                     }
                     else
                     {
-                        LibraryLocations droppedLocation = (LibraryLocations)canvasTourItems[0];
-
                         insertRecord.LibraryTourAreaID = 0;
                         insertRecord.LibraryTourAreaName = "";
                         insertRecord.LibraryTourType = 1;  // In/out tours = 1, area tours = 0
@@ -424,7 +417,7 @@ namespace soldaNix.Dialog
                                 {
                                     if (origLocation.LibraryLocationName != location.LibraryLocationName)
                                     {
-                                        beldalixDB.AddAuditLogRecord_Edit((int)SettingsCode.AddGroup.Tour, (int)SettingsCode.TourAdditionalLocation.Tour, originalTourName, $"{Localisation.GetResourceString("TourLocation")} {i + 1}", (originalDroppedItems[i] as LibraryLocations).LibraryLocationName, location.LibraryLocationName);
+                                        beldalixDB.AddAuditLogRecord_Edit((int)SettingsCode.AddGroup.Tour, (int)SettingsCode.TourAdditionalLocation.Tour, originalTourName, $"{Localisation.GetResourceString("TourLocation")} {i + 1}", origLocation.LibraryLocationName, location.LibraryLocationName);
                                     }
                                 }
                             }
@@ -512,15 +505,15 @@ namespace soldaNix.Dialog
                         // With locations already on the canvas, the user chooses one of three
                         // things: replace them with the area, add the area's locations after the
                         // existing ones, or cancel.
-                        ToursAddEditInsertOptions emOptions = new ToursAddEditInsertOptions();
-                        emOptions.ShowDialog();
-                        if (emOptions.ChangeAreaClicked == true)
+                        ToursAddEditInsertOptions insertOptions = new ToursAddEditInsertOptions();
+                        insertOptions.ShowDialog();
+                        if (insertOptions.ChangeAreaClicked == true)
                         {
                             clearCollections = true;
                             txtTourName.Text = (transferData as LibraryAreas).LibraryAreaName;
                             SetTourNameReadOnly(true);
                         }
-                        else if (emOptions.InsertAllLocationsClicked == true)
+                        else if (insertOptions.InsertAllLocationsClicked == true)
                         {
                             insertAllLocations = true;
                         }
@@ -578,7 +571,7 @@ namespace soldaNix.Dialog
                 {
                     foreach(LibraryLocations location in (transferData as LibraryAreas).Locations)
                     {
-                        if(!(canvasTourItems.Any(item => item is LibraryLocations && (item as LibraryLocations).LibraryLocationID == (location as LibraryLocations).LibraryLocationID)))
+                        if(!(canvasTourItems.Any(item => item is LibraryLocations && (item as LibraryLocations).LibraryLocationID == location.LibraryLocationID)))
                         {
                             UIElement myUIElement = CreateTourItem(location);
                             tourCanvas.Children.Add(myUIElement);
@@ -609,8 +602,8 @@ namespace soldaNix.Dialog
             tourCanvas.Children.Clear();
             int itemCount = canvasTourItems.Count;
 
-            List<object> oldRecipe = new List<object>();
-            canvasTourItems.ForEach(oldRecipe.Add);
+            List<object> oldItems = new List<object>();
+            canvasTourItems.ForEach(oldItems.Add);
             // The list is copied and emptied first because CreateTourItem adds each item back to
             // canvasTourItems. Iterating the live list would make it grow during the loop.
             canvasTourItems.Clear();
@@ -618,10 +611,10 @@ namespace soldaNix.Dialog
             // redraw all canvas items
             for (int k = 0; k < itemCount; k++)
             {
-                var droplocation = oldRecipe[k];
-                if (droplocation != null)
+                var droppedItem = oldItems[k];
+                if (droppedItem != null)
                 {
-                    UIElement myUIElement = CreateTourItem(droplocation);
+                    UIElement myUIElement = CreateTourItem(droppedItem);
                     tourCanvas.Children.Add(myUIElement);
                 }
                 else
@@ -780,10 +773,10 @@ namespace soldaNix.Dialog
 
             };
 
-            Grid amrgdg = new Grid();
-            amrgdg.Children.Add(areaLocationImage);
-            amrgdg.Children.Add(removeButton);
-            containerStackPanel.Children.Add(amrgdg);
+            Grid imageGrid = new Grid();
+            imageGrid.Children.Add(areaLocationImage);
+            imageGrid.Children.Add(removeButton);
+            containerStackPanel.Children.Add(imageGrid);
             containerStackPanel.Children.Add(areaLocationText);
 
             // Handle mouse down to start dragging flowchart item
@@ -1080,7 +1073,7 @@ namespace soldaNix.Dialog
                 cboRecipes.SelectedIndex = cboRecipes.Items.IndexOf(cboRecipes.Items.Cast<RecipeItem>().FirstOrDefault(item => item.Id == _tourRecipeID));
 
                 txtTourName.Text = returnTour.LibraryTourName;
-                _tourRecipeID = (int)returnTour.LibraryTourRecipeID;
+                _tourRecipeID = returnTour.LibraryTourRecipeID;
 
 
                 // Keep track of original tour name, tour type, recipe name and items that have been dropped in for changes to be tracked
