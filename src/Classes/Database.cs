@@ -255,7 +255,7 @@ namespace soldaNix.Classes
 
         #region Library
 
-        public int AddLibaryArea(string areaName, int archived)
+        public int AddLibraryArea(string areaName, int archived)
         {
             var area = new LibraryAreasTbl { LibraryAreaName = areaName, LibraryAreaArchived = archived };
             connection.Insert(area);
@@ -300,7 +300,7 @@ namespace soldaNix.Classes
                 .ToList();
         }
 
-        public int AddLibaryRecipe(string recipeName, int flowRate, int interval, int noRuns, int targetVolume)
+        public int AddLibraryRecipe(string recipeName, int flowRate, int interval, int noRuns, int targetVolume)
         {
             var recipe = new LibraryRecipesTbl
             {

@@ -84,10 +84,10 @@ namespace soldaNix.Dialog
                 if (doesAreaAlreadyExist == false)
                 {
                     //Add item and log
-                    insertID = database.AddLibaryArea(sAreaName, 0);
+                    insertID = database.AddLibraryArea(sAreaName, 0);
                     // The database insert runs first so that the in-memory entry carries the id
                     // the database assigned.
-                    Collections.AddLibaryArea(insertID, sAreaName, 0);
+                    Collections.AddLibraryArea(insertID, sAreaName, 0);
 
                     database.AddAuditLogRecord_Create((int)Audit_Type.Library_Areas, (int)Audit_Category.Devices, sAreaName);
                 } else

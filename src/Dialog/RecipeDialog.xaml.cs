@@ -142,7 +142,7 @@ public partial class RecipeDialog : Window
             // A lookup result of 0 means no recipe has this name yet.
             if (database.GetLibraryRecipeID(sRecipeName) == 0)
             {
-                recipeID = database.AddLibaryRecipe(sRecipeName, flowRateType, interval, noRuns, targetVolume);
+                recipeID = database.AddLibraryRecipe(sRecipeName, flowRateType, interval, noRuns, targetVolume);
                 // The database keeps the unlocalised name. The collection and the audit log get
                 // the localised one.
                 sRecipeName = database.localiseRecipeName(sRecipeName);

@@ -154,7 +154,7 @@ namespace soldaNix.Models
 
         #region Library
 
-        public static void AddLibaryArea(int areaID, string areaName, int archived)
+        public static void AddLibraryArea(int areaID, string areaName, int archived)
         {
             OCLibraryAreas.Add(new LibraryAreas { LibraryAreaID = areaID, LibraryAreaName = areaName, LibraryAreaArchived = archived });
         }

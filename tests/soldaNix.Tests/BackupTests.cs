@@ -17,12 +17,12 @@ namespace soldaNix.Tests
         [Fact]
         public void DatabaseCopiedAwayAndBackIsSound()
         {
-            int id = db.AddLibaryArea("Cleanroom A", 0);
+            int id = db.AddLibraryArea("Cleanroom A", 0);
             string backup = path + ".bak";
             db.DBDisconnect();
             File.Copy(path, backup);
             db.DBConnect();
-            db.AddLibaryArea("Added after the backup", 0);
+            db.AddLibraryArea("Added after the backup", 0);
 
             Assert.True(RestoreFrom(backup));
             Assert.Equal(new[] { id }, db.GetLibraryAreaLocations(true).Select(a => a.LibraryAreaID));

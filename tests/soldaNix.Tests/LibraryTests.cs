@@ -9,8 +9,8 @@ namespace soldaNix.Tests
         [Fact]
         public void AreasHoldTheirOwnLocations()
         {
-            int cleanroom = db.AddLibaryArea("Cleanroom A", 0);
-            int corridor = db.AddLibaryArea("Corridor", 0);
+            int cleanroom = db.AddLibraryArea("Cleanroom A", 0);
+            int corridor = db.AddLibraryArea("Corridor", 0);
             db.AddLibraryLocation(cleanroom, "Bench 1");
             db.AddLibraryLocation(corridor, "Door 3");
             db.AddLibraryLocation(cleanroom, "Bench 2");
@@ -26,7 +26,7 @@ namespace soldaNix.Tests
         [Fact]
         public void ArchivedAreasAndLocationsOnlyWhenAsked()
         {
-            int area = db.AddLibaryArea("Old store", 1);
+            int area = db.AddLibraryArea("Old store", 1);
             db.GetConnectionSingleton().Insert(new LibraryLocationsTbl { LibraryLocationName = "Shelf", LibraryLocationAreaID = area, LibraryLocationArchived = 1 });
 
             Assert.Empty(db.GetLibraryAreaLocations(false));
@@ -37,8 +37,8 @@ namespace soldaNix.Tests
         public void AreaAndLocationAddsReachTheList()
         {
             Collections.OCLibraryAreas.Clear();
-            int area = db.AddLibaryArea("Cleanroom A", 0);
-            Collections.AddLibaryArea(area, "Cleanroom A", 0);
+            int area = db.AddLibraryArea("Cleanroom A", 0);
+            Collections.AddLibraryArea(area, "Cleanroom A", 0);
             int location = db.AddLibraryLocation(area, "Bench 1");
             Collections.AddLibraryLocation(location, area, "Bench 1");
             Collections.UpdateLibraryArea(area, "Cleanroom B");
@@ -52,7 +52,7 @@ namespace soldaNix.Tests
         public void RecipeNamesAreUnique()
         {
             Assert.Equal(0, db.GetLibraryRecipeID("1000L Continuous 50 L/min"));
-            int id = db.AddLibaryRecipe("1000L Continuous 50 L/min", 0, 0, 1, 1000);
+            int id = db.AddLibraryRecipe("1000L Continuous 50 L/min", 0, 0, 1, 1000);
             Assert.Equal(id, db.GetLibraryRecipeID("1000L Continuous 50 L/min"));
             Assert.Equal(0, db.GetLibraryRecipeID("1000L Continuous 100 L/min"));
             Assert.Equal("1000L Continuous 50 L/min", db.GetLibraryRecipeName(id));
@@ -62,8 +62,8 @@ namespace soldaNix.Tests
         [Fact]
         public void EditedRecipeRenamesItsTours()
         {
-            int recipe = db.AddLibaryRecipe("1000L Continuous 50 L/min", 0, 0, 1, 1000);
-            int other = db.AddLibaryRecipe("500L Continuous 50 L/min", 0, 0, 1, 500);
+            int recipe = db.AddLibraryRecipe("1000L Continuous 50 L/min", 0, 0, 1, 1000);
+            int other = db.AddLibraryRecipe("500L Continuous 50 L/min", 0, 0, 1, 500);
             var conn = db.GetConnectionSingleton();
             var morning = new LibraryToursTbl { LibraryTourName = "Morning", LibraryTourRecipeID = recipe, LibraryTourRecipeName = "1000L Continuous 50 L/min" };
             var evening = new LibraryToursTbl { LibraryTourName = "Evening", LibraryTourRecipeID = other, LibraryTourRecipeName = "500L Continuous 50 L/min" };
