@@ -19,7 +19,7 @@ namespace soldaNix.Dialog
         public DeviceWorker deviceWorker;
         private Dispatcher dispatcher;
         private CancellationTokenSource cancellationTokenSource;
-        int uploadOption = 100;
+        int uploadOption = (int)Globals.DeviceDataUploadTypes.All;
 
         /// <summary>
         /// 0-Download, 1-Upload, Constant.REQ_ALL/Constant.REQ_CASE_FORMS/Constant.REQ_BELDALIX_FORMS/Constant.REQ_BREATHTEST on upload only

@@ -43,7 +43,7 @@ namespace soldaNix.Dialog
             Classes.Database database = Classes.Database.GetInstance();
             database.DBConnect();
             beldalixDBConn = database.GetConnectionSingleton();
-            bool result = false;
+            bool saved = false;
 
             if (txtLibraryUserName.Text.Trim() == "")
             {
@@ -90,7 +90,7 @@ namespace soldaNix.Dialog
                         LibraryUserID = originalUserID, LibraryUserName = searchUserName, LibraryUserPIN = userPIN.ToString(),
                         LibraryUserArchived = 0, LibraryUserDeviceIndexNo = 0, LibraryUserRFID=""
                     });
-                    result = true;
+                    saved = true;
                     database.AddAuditLogRecord_Create(Enums.AuditTask.LibraryUserConfiguration, Enums.AuditRecordType.UserRecord,searchUserName);
                 }
                 else
@@ -116,16 +116,16 @@ namespace soldaNix.Dialog
                     }
                     else
                     {
-                        result = true;
+                        saved = true;
                     }
 
                 }
                 else
                 {
-                    result = true;
+                    saved = true;
                 }
 
-                if (result)
+                if (saved)
                 {
                     // RFID is not entered here. Restoring the original stops the update from
                     // overwriting it with the empty value set above.
@@ -154,7 +154,7 @@ namespace soldaNix.Dialog
 
             // DialogResult is set only on success, which closes the dialog. Any failure leaves it
             // open for correction.
-            if (result)
+            if (saved)
                 DialogResult = true;
         }
 

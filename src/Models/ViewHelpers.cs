@@ -66,14 +66,14 @@ namespace soldaNix.Models
         }
 
         /// <summary>
-        /// Parses v under the same rule as CreateMenuItemFA and gives a 16 by 16 icon, the same
+        /// Parses icoKind under the same rule as CreateMenuItemFA and gives a 16 by 16 icon, the same
         /// size as the menu icons.
         /// </summary>
-        internal static object CreateFAIcon(string v)
+        internal static object CreateFAIcon(string icoKind)
         {
             return new PackIconFontAwesome
             {
-                Kind = (PackIconFontAwesomeKind)Enum.Parse(typeof(PackIconFontAwesomeKind), v),
+                Kind = (PackIconFontAwesomeKind)Enum.Parse(typeof(PackIconFontAwesomeKind), icoKind),
                 Width = 16,
                 Height = 16
             };
