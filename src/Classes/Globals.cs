@@ -12,7 +12,7 @@ namespace soldaNix.Classes
             Admin = 4
         }
 
-        // Audit entity types. AppUsers shares 110 with the literal the pages pass.
+        // Audit entity types. BackupRestore passes 110 as a literal for the application.
         public static class AuditLogItems
         {
             public const int AppUsers = 110;

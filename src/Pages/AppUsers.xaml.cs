@@ -131,7 +131,7 @@ namespace soldaNix.Pages
                         // with no audit record.
                         beldalixDB.DisableAppUser(selectedAppUser.AppUserID);
                         Models.Collections.DisableAppUser(selectedAppUser.AppUserID);
-                        beldalixDB.AddAuditLogRecord_Edit(110, 0, Localisation.GetResourceString("User"), Localisation.GetResourceString("Disabled"), "Enabled", "Disabled");
+                        beldalixDB.AddAuditLogRecord_Edit(Globals.AuditLogItems.AppUsers, 0, Localisation.GetResourceString("User"), Localisation.GetResourceString("Disabled"), "Enabled", "Disabled");
                     }
                     catch (Exception ex)
                     {
@@ -169,7 +169,7 @@ namespace soldaNix.Pages
                         beldalixDB.EnableAppUser(selectedAppUser.AppUserID);
                         Models.Collections.EnableAppUser(selectedAppUser.AppUserID);
 
-                        beldalixDB.AddAuditLogRecord_Edit(110, 0, Localisation.GetResourceString("User"), Localisation.GetResourceString("Disabled"), "Disabled", "Enabled");
+                        beldalixDB.AddAuditLogRecord_Edit(Globals.AuditLogItems.AppUsers, 0, Localisation.GetResourceString("User"), Localisation.GetResourceString("Disabled"), "Disabled", "Enabled");
                     }
                     catch (Exception ex)
                     {
@@ -209,7 +209,7 @@ namespace soldaNix.Pages
                         beldalixDB.ArchiveAppUser(selectedAppUser.AppUserID);
                         Models.Collections.ArchiveAppUser(selectedAppUser.AppUserID);
 
-                        beldalixDB.AddAuditLogRecord_Archive(110, 0, selectedAppUser.AppUserName);
+                        beldalixDB.AddAuditLogRecord_Archive(Globals.AuditLogItems.AppUsers, 0, selectedAppUser.AppUserName);
                     }
                     catch (Exception ex)
                     {
@@ -248,7 +248,7 @@ namespace soldaNix.Pages
                     {
                         beldalixDB.RestoreAppUser(selectedAppUser.AppUserID);
                         Models.Collections.RestoreAppUser(selectedAppUser.AppUserID);
-                        beldalixDB.AddAuditLogRecord_Restore(110, 0, selectedAppUser.AppUserName);
+                        beldalixDB.AddAuditLogRecord_Restore(Globals.AuditLogItems.AppUsers, 0, selectedAppUser.AppUserName);
                     }
                     catch (Exception ex)
                     {

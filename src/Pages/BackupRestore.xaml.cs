@@ -61,7 +61,7 @@ namespace soldaNix.Pages
 					string tempDBFilePath = tempDirectory + activeDBFile;
 
 					// add audit log entry
-					beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupCreated") + " " + saveFileDialog.FileName, 130, 30);
+					beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupCreated") + " " + saveFileDialog.FileName, GlobalConverters.OperationAction, 30);
 
 					// detach db
 					beldalixDB.DBDisconnect();
@@ -202,13 +202,13 @@ namespace soldaNix.Pages
 						var pufd = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("RestoreSuccess"), MessageBoxButton.OK, false, "");
 						// The connection is reopened at this point, so the record goes into the
 						// restored database.
-						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestored") + " " + openFileDialog.FileName, 130, 30);
+						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestored") + " " + openFileDialog.FileName, GlobalConverters.OperationAction, 30);
 						pufd.ShowDialog();
 					}
 					else
 					{
 						var pufd = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure"), MessageBoxButton.OK, false, "");
-						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestoreFailure") + " " + openFileDialog.FileName, 130, 30);
+						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestoreFailure") + " " + openFileDialog.FileName, GlobalConverters.OperationAction, 30);
 						pufd.ShowDialog();
 					}
 					// Exceptions skip these deletes and leave the temp files in place.
@@ -220,7 +220,7 @@ namespace soldaNix.Pages
 					var pufd = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure") + ": " + ex.Message, MessageBoxButton.OK, false, "");
 					// Reconnect before writing the failure record to the audit log.
 					beldalixDB.DBConnect();
-					beldalixDB.AddAuditLogRecord_Action(110, $"{Localisation.GetResourceString("AuditLogBackupRestoreFailure")} {Localisation.GetResourceString("Error")}: {ex.Message} {openFileDialog.FileName}", 130, 30);
+					beldalixDB.AddAuditLogRecord_Action(110, $"{Localisation.GetResourceString("AuditLogBackupRestoreFailure")} {Localisation.GetResourceString("Error")}: {ex.Message} {openFileDialog.FileName}", GlobalConverters.OperationAction, 30);
 					pufd.ShowDialog();
 				}
 			}
