@@ -323,9 +323,9 @@ namespace soldaNix.Pages
                 selectedAppUser = appUserListView.SelectedItem as Models.AppUsers;
             if (selectedAppUser is not null)
             {
-                var eurDialog = new Dialog.AppUserDialog(selectedAppUser.AppUserID);
-                eurDialog.txtUserNotes.Document.Blocks.Clear();
-                eurDialog.ShowDialog();
+                var editUserDialog = new Dialog.AppUserDialog(selectedAppUser.AppUserID);
+                editUserDialog.txtUserNotes.Document.Blocks.Clear();
+                editUserDialog.ShowDialog();
                 // Reloads the list with the current archived filter so changes made in the dialog
                 // show up.
                 ChkBoxShowArchivedUsers_Click(sender, e);
