@@ -92,8 +92,8 @@ namespace soldaNix.Pages
 
 					// reattach db
 					beldalixDB.DBConnect();
-					var pufd = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("BackupSuccess"), MessageBoxButton.OK, false, "");
-					pufd.ShowDialog();
+					var messageDialog = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("BackupSuccess"), MessageBoxButton.OK, false, "");
+					messageDialog.ShowDialog();
 				}
 				catch (Exception ex)
 				{
@@ -151,7 +151,7 @@ namespace soldaNix.Pages
 						{
 							// Entries are matched by file name only. An archive made from a
 							// database with a different file name yields no entry here.
-							var dbFileEntry = archive.Entries.FirstOrDefault(i => i.Name == activeDBFile);
+							var dbFileEntry = archive.Entries.FirstOrDefault(entry => entry.Name == activeDBFile);
 							// A missing entry fails the restore before anything is replaced, so
 							// a temp file left by an earlier restore is never copied in.
 							if (dbFileEntry != null)
@@ -169,7 +169,7 @@ namespace soldaNix.Pages
 								throw new FileNotFoundException("Database file not found in the backup.");
 							}
 
-							var settingsFileEntry = archive.Entries.FirstOrDefault(dr => dr.Name == "userSettings.json");
+							var settingsFileEntry = archive.Entries.FirstOrDefault(entry => entry.Name == "userSettings.json");
 							if (settingsFileEntry != null)
 							{
 								using (var entryStream = settingsFileEntry.Open())
@@ -195,21 +195,21 @@ namespace soldaNix.Pages
 
 					var deviceChanges = DeviceChanges.Instance;
 					DataContext = deviceChanges;
-					deviceChanges.ResetDeviceChanges(100);
+					deviceChanges.ResetDeviceChanges((int)Globals.DeviceDataUploadTypes.All);
 
 					if (beldalixDB.DBUpdateAndVerify())
 					{
-						var pufd = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("RestoreSuccess"), MessageBoxButton.OK, false, "");
+						var messageDialog = new MessageDialog(Localisation.GetResourceString("Information"), Localisation.GetResourceString("RestoreSuccess"), MessageBoxButton.OK, false, "");
 						// The connection is reopened at this point, so the record goes into the
 						// restored database.
 						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestored") + " " + openFileDialog.FileName, GlobalConverters.OperationAction, 30);
-						pufd.ShowDialog();
+						messageDialog.ShowDialog();
 					}
 					else
 					{
-						var pufd = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure"), MessageBoxButton.OK, false, "");
+						var messageDialog = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure"), MessageBoxButton.OK, false, "");
 						beldalixDB.AddAuditLogRecord_Action(110, Localisation.GetResourceString("AuditLogBackupRestoreFailure") + " " + openFileDialog.FileName, GlobalConverters.OperationAction, 30);
-						pufd.ShowDialog();
+						messageDialog.ShowDialog();
 					}
 					// Exceptions skip these deletes and leave the temp files in place.
 					File.Delete(tempDBFilePath);
@@ -217,11 +217,11 @@ namespace soldaNix.Pages
 				}
 				catch (Exception ex)
 				{
-					var pufd = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure") + ": " + ex.Message, MessageBoxButton.OK, false, "");
+					var messageDialog = new MessageDialog(Localisation.GetResourceString("Error"), Localisation.GetResourceString("RestoreFailure") + ": " + ex.Message, MessageBoxButton.OK, false, "");
 					// Reconnect before writing the failure record to the audit log.
 					beldalixDB.DBConnect();
 					beldalixDB.AddAuditLogRecord_Action(110, $"{Localisation.GetResourceString("AuditLogBackupRestoreFailure")} {Localisation.GetResourceString("Error")}: {ex.Message} {openFileDialog.FileName}", GlobalConverters.OperationAction, 30);
-					pufd.ShowDialog();
+					messageDialog.ShowDialog();
 				}
 			}
 		}
