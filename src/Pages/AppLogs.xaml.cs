@@ -74,7 +74,7 @@ namespace soldaNix.Pages
             LoginAttemptsCboResultFilter.SelectedIndex = 0;
             AuditTabCboBoxUserFilter.ItemsSource = fieldAlluserAccounts;
             AuditTabCboBoxUserFilter.SelectedIndex = 0;
-            AuditTabLisLoadData(auditTabListCurrentPage);
+            AuditTabListLoadData(auditTabListCurrentPage);
 
             LoginAttemptsTabListLoadData(loginAttemptsTabListCurrentPage);
 
@@ -91,7 +91,7 @@ namespace soldaNix.Pages
             AuditTabLogFromDate.SelectedDate = null;
             AuditTabLogToDate.SelectedDate = null;
             auditTabListCurrentPage = 1;
-            AuditTabLisLoadData(auditTabListCurrentPage);
+            AuditTabListLoadData(auditTabListCurrentPage);
         }
         private void AuditTabExportToCSV(object sender, RoutedEventArgs e)
         {
@@ -145,7 +145,7 @@ namespace soldaNix.Pages
                 }
             }
         }
-        private void AuditTabLisLoadData(int pageNumber, string userFilter = "")
+        private void AuditTabListLoadData(int pageNumber, string userFilter = "")
         {
             var logs = AuditTabListFetchData(pageNumber, AuditRecordsPerPage, currentAuditSortColumn, currentAuditSortDirection, userFilter);
             dataGridSystemLog.ItemsSource = logs;
@@ -239,7 +239,7 @@ namespace soldaNix.Pages
             }
 
             // The whole filtered and sorted result is read into memory, and totalAuditItems is set
-            // to the full match count before the page is cut. AuditTabLisLoadData computes the
+            // to the full match count before the page is cut. AuditTabListLoadData computes the
             // page count right after this returns, and the export uses that count as its page
             // size, so this must stay the unpaged total.
             SystemLogs = new ObservableCollection<SystemLogTbl>(query.ToList());
@@ -282,7 +282,7 @@ namespace soldaNix.Pages
             }
 
             string userFilterToUse = (AuditTabCboBoxUserFilter.SelectedItem as string);
-            AuditTabLisLoadData(auditTabListCurrentPage, userFilterToUse);
+            AuditTabListLoadData(auditTabListCurrentPage, userFilterToUse);
             // After the page changes, the grid is scrolled back to the first row, because the
             // previous scroll offset would otherwise remain.
             if (dataGridSystemLog.Items.Count > 0)
@@ -340,7 +340,7 @@ namespace soldaNix.Pages
                 column.Header = columnHeaderActual + " ▼";
             }
 
-            AuditTabLisLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
+            AuditTabListLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
             // Marking the event handled stops DataGrid's built-in sort, which would reorder only
             // the 100 rows on the current page. The query sorts across all matching rows instead.
             e.Handled = true;
@@ -354,14 +354,14 @@ namespace soldaNix.Pages
             auditTabListCurrentPage = 1;
             // Going back to page 1 keeps the page within range when a narrower filter yields fewer
             // pages.
-            AuditTabLisLoadData(auditTabListCurrentPage, userFilterToUse);
+            AuditTabListLoadData(auditTabListCurrentPage, userFilterToUse);
         }
         #endregion
         private void AuditTabLogDate_Closed(object sender, RoutedEventArgs e)
         {
             // Going back to page 1 keeps the page within range after the dates change.
             auditTabListCurrentPage = 1;
-            AuditTabLisLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
+            AuditTabListLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
         }
         private void AuditTabLogDate_Loaded(object sender, RoutedEventArgs e)
         {
@@ -399,7 +399,7 @@ namespace soldaNix.Pages
             LoginAttemptsCboResultFilter.SelectedIndex = 0;
             loginAttemptsTabListCurrentPage = 1;
             LoginAttemptsTabListLoadData(loginAttemptsTabListCurrentPage);
-            AuditTabLisLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
+            AuditTabListLoadData(auditTabListCurrentPage, AuditTabCboBoxUserFilter.SelectedItem as string);
         }
         private void LoginAttemptsListNavigate(object sender, RoutedEventArgs e)
         {
@@ -535,7 +535,7 @@ namespace soldaNix.Pages
             }
             var selectedItem = LoginAttemptsCboResultFilter.SelectedItem as ComboBoxItem;
             var resultFilter = selectedItem?.Content.ToString();
-            int resultFinterInt = 0;
+            int resultFilterInt = 0;
             // The ComboBoxItem content resolves to localised text, so the matching is done on
             // resource strings. Success maps to 1 and Failure to 0, which matches how
             // AttemptSuccess is read in the export.
@@ -543,17 +543,17 @@ namespace soldaNix.Pages
             {
                 if (resultFilter == Localisation.GetResourceString("Failure"))
                 {
-                    resultFinterInt = 0;
+                    resultFilterInt = 0;
                 }
                 if (resultFilter == Localisation.GetResourceString("Success"))
                 {
-                    resultFinterInt = 1;
+                    resultFilterInt = 1;
                 }
             }
             // The result filter is added only when something other than "All" is selected.
             if (!string.IsNullOrEmpty(resultFilter) && resultFilter != Localisation.GetResourceString("All"))
             {
-                query = query.Where(x => x.AttemptSuccess == resultFinterInt);
+                query = query.Where(x => x.AttemptSuccess == resultFilterInt);
             }
 
 
