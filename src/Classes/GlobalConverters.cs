@@ -6,8 +6,8 @@ namespace soldaNix.Classes
     /// </summary>
     public static class GlobalConverters
     {
-        // SystemLog action types, as Database.AddAuditLogRecord_* writes them. 130 is what the
-        // callers of AddAuditLogRecord_Action pass.
+        // SystemLog action types, as Database.AddAuditLogRecord_* writes them. The callers of
+        // AddAuditLogRecord_Action pass OperationAction.
         public const int OperationCreate = 100;
         public const int OperationEdit = 110;
         public const int OperationArchive = 120;
